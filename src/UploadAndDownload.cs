@@ -221,10 +221,10 @@ public class UploadAndDownload : MonoBehaviour
 			return;
 		}
 
-		// A request that finished with an error leaves isDownloading or isUploading set, so Update
-		// keeps re-raising the same error every frame until Stop or a new request runs Dispose.
 		if (!string.IsNullOrEmpty(www.error))
 		{
+			isDownloading = false;
+			isUploading = false;
 			errorHandler(www.error);
 		}
 		else if (isDownloading)
@@ -251,7 +251,6 @@ public class UploadAndDownload : MonoBehaviour
 			}
 			catch { data.texture = null; }
 
-			downloadCompleteHandler(data);
 			if (willSave)
 			{
 				// The file name comes from the last URL segment with escapes undone, so
@@ -261,6 +260,7 @@ public class UploadAndDownload : MonoBehaviour
 			// Reset after the save so the next download starts without auto-save unless it asks
 			// for it.
 			willSave = false;
+			downloadCompleteHandler(data);
 		}
 		else
 		{
@@ -390,10 +390,13 @@ public class UploadAndDownload : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Runs in Start, so an assignment to downloadDirectory made before Start is overwritten.
+	/// Runs in Start; a downloadDirectory assigned before Start is kept, and the default is set only
+	/// when none is assigned.
 	/// </summary>
 	private void SetDefaultDirectoryToSave()
 	{
+		if (!string.IsNullOrEmpty(this.path))
+			return;
 		this.path = Path.Combine(Application.persistentDataPath, defaultDownloadDir);
 		// When the Android external storage path exists it is preferred over persistentDataPath.
 		if (Application.platform == RuntimePlatform.Android && Directory.Exists("/storage/sdcard0"))

@@ -189,9 +189,35 @@ public class UploadAndDownloadTests : IDisposable
 	}
 
 	[Fact]
-	public void NotFoundRaisesTheStatus()
+	public void NotFoundRaisesTheStatusOnceAndLeavesTheComponentFree()
 	{
 		Download(Url + "/none.png");
-		Assert.Equal("404 Not Found", errors[0]);
+		RunFrames(() => false, 20);
+		Assert.Equal(new[] { "404 Not Found" }, errors);
+		Assert.False(component.IsDownloading);
+		Download(Url + "/a%20b.txt");
+		Assert.Single(completed);
+	}
+
+	[Fact]
+	public void CompleteHandlerCanChainASavedDownload()
+	{
+		game.RunFrame();
+		component.downloadDirectory = dir;
+		UploadAndDownload.Complete chain = data => { if (completed.Count == 1) component.Download(Url + "/text.txt", true, false); };
+		UploadAndDownload.onDownloadComplete += chain;
+		Download(Url + "/image.png", save: true);
+		RunFrames(() => completed.Count + errors.Count > 1);
+		UploadAndDownload.onDownloadComplete -= chain;
+		Assert.Equal(Png, File.ReadAllBytes(Path.Combine(dir, "image.png")));
+		Assert.Equal(Text, File.ReadAllText(Path.Combine(dir, "text.txt")));
+	}
+
+	[Fact]
+	public void DirectoryAssignedBeforeStartIsKept()
+	{
+		component.downloadDirectory = dir;
+		Download(Url + "/a%20b.txt", save: true);
+		Assert.True(File.Exists(Path.Combine(dir, "a b.txt")));
 	}
 }
