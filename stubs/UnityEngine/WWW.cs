@@ -26,6 +26,8 @@ namespace UnityEngine
 
 	public class WWW : IDisposable
 	{
+		// The bytes moved between two progress updates, in a download and an upload alike.
+		const int ChunkSize = 16384;
 		static readonly HttpClient client = new HttpClient();
 		private readonly CancellationTokenSource cancel = new CancellationTokenSource();
 		private readonly Task task;
@@ -95,7 +97,7 @@ namespace UnityEngine
 				toReceive = response.Content.Headers.ContentLength ?? 0;
 				using Stream stream = await response.Content.ReadAsStreamAsync(cancel.Token);
 				MemoryStream result = new MemoryStream();
-				byte[] buffer = new byte[16384];
+				byte[] buffer = new byte[ChunkSize];
 				int n;
 				while ((n = await stream.ReadAsync(buffer, cancel.Token)) > 0)
 				{
@@ -124,9 +126,9 @@ namespace UnityEngine
 
 			protected override async Task SerializeToStreamAsync(Stream stream, TransportContext context)
 			{
-				for (int i = 0; i < body.Length; i += 16384)
+				for (int i = 0; i < body.Length; i += ChunkSize)
 				{
-					int n = Math.Min(16384, body.Length - i);
+					int n = Math.Min(ChunkSize, body.Length - i);
 					await stream.WriteAsync(body, i, n, owner.cancel.Token);
 					owner.sent = i + n;
 				}
