@@ -215,9 +215,9 @@ public class UploadAndDownload : MonoBehaviour
 		if (!www.isDone)
 		{
 			if (isDownloading)
-				progressHandler(www.progress);
+				progressHandler?.Invoke(www.progress);
 			else if (this.isUploading)
-				uploadProgressHandler (www.uploadProgress);
+				uploadProgressHandler?.Invoke (www.uploadProgress);
 			return;
 		}
 
@@ -225,7 +225,7 @@ public class UploadAndDownload : MonoBehaviour
 		{
 			isDownloading = false;
 			isUploading = false;
-			errorHandler(www.error);
+			errorHandler?.Invoke(www.error);
 		}
 		else if (isDownloading)
 		{
@@ -253,19 +253,19 @@ public class UploadAndDownload : MonoBehaviour
 
 			if (willSave)
 			{
-				// The file name comes from the last URL segment with escapes undone, so
-				// "a%20b.png" is saved as "a b.png".
-				SaveToDisk(www.bytes, WWW.UnEscapeURL(Path.GetFileName(www.url)));
+				// The file name is the last URL segment after escapes are undone, so "a%20b.png" is
+				// saved as "a b.png" and an escaped "/" cannot lead out of the download directory.
+				SaveToDisk(www.bytes, Path.GetFileName(WWW.UnEscapeURL(www.url)));
 			}
 			// Reset after the save so the next download starts without auto-save unless it asks
 			// for it.
 			willSave = false;
-			downloadCompleteHandler(data);
+			downloadCompleteHandler?.Invoke(data);
 		}
 		else
 		{
 			isUploading = false;
-			uploadCompleteHandler (www.text);
+			uploadCompleteHandler?.Invoke (www.text);
 		}
 	}
 	#endregion
@@ -277,12 +277,12 @@ public class UploadAndDownload : MonoBehaviour
 	{
 		if (isDownloading)
 		{
-			errorHandler("Another downloading is in progress.");
+			errorHandler?.Invoke("Another downloading is in progress.");
 			return;
 		}
 		if (isUploading)
 		{
-			errorHandler("Another uploading is in progress.");
+			errorHandler?.Invoke("Another uploading is in progress.");
 			return;
 		}
 
@@ -331,12 +331,12 @@ public class UploadAndDownload : MonoBehaviour
 	public void UploadFile(string webUrl, string folderPath, string filePath) {
 		if (isDownloading)
 		{
-			errorHandler("Another downloading is in progress.");
+			errorHandler?.Invoke("Another downloading is in progress.");
 			return;
 		}
 		if (isUploading)
 		{
-			errorHandler("Another uploading is in progress.");
+			errorHandler?.Invoke("Another uploading is in progress.");
 			return;
 		}
 
@@ -347,7 +347,7 @@ public class UploadAndDownload : MonoBehaviour
 			byte [] bytes = File.ReadAllBytes (filePath);
 			Upload (webUrl, folderPath, fileName, bytes);
 		} catch( Exception ex ) {
-			errorHandler ("Error in file reading" + "\n" + ex.ToString ());
+			errorHandler?.Invoke ("Error in file reading" + "\n" + ex.ToString ());
 		}
 
 	} // end m
@@ -355,12 +355,12 @@ public class UploadAndDownload : MonoBehaviour
 	public void UploadBytes(string webUrl, string folderPath, string fileName, byte[] bytes) {
 		if (isDownloading)
 		{
-			errorHandler("Another downloading is in progress.");
+			errorHandler?.Invoke("Another downloading is in progress.");
 			return;
 		}
 		if (isUploading)
 		{
-			errorHandler("Another uploading is in progress.");
+			errorHandler?.Invoke("Another uploading is in progress.");
 			return;
 		}
 
@@ -377,7 +377,7 @@ public class UploadAndDownload : MonoBehaviour
 			if (!Directory.Exists(this.path))
 				Directory.CreateDirectory(this.path);
 			File.WriteAllBytes(path, bytes);
-			savedHandler(path);
+			savedHandler?.Invoke(path);
 			// On Android a RefreshGallery message with the saved path goes to this GameObject's
 			// components; SendMessage by default logs an error when no receiver exists.
 			if (Application.platform == RuntimePlatform.Android)
@@ -385,7 +385,7 @@ public class UploadAndDownload : MonoBehaviour
 		}
 		catch (Exception ex)
 		{
-			errorHandler("File Not Saved. " + ex.ToString());
+			errorHandler?.Invoke("File Not Saved. " + ex.ToString());
 		}
 	}
 

@@ -34,6 +34,7 @@ public class UploadAndDownloadTests : IDisposable
 		File.WriteAllBytes(Path.Combine(Root, "image.png"), Png);
 		File.WriteAllText(Path.Combine(Root, "text.txt"), Text);
 		File.WriteAllText(Path.Combine(Root, "a b.txt"), "saved text");
+		File.WriteAllText(Path.Combine(Root, "photos%2Fcat.txt"), "saved text");
 		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
 		probe.Start();
 		string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -115,6 +116,12 @@ public class UploadAndDownloadTests : IDisposable
 		File.WriteAllText(file, "from disk");
 		Download(file, fromDisk: true);
 		Assert.Equal("from disk", completed[0].text);
+		// A game that listens to neither progress nor completion reads DownloadedData.
+		UploadAndDownload.onProgress -= progress.Add;
+		UploadAndDownload.onDownloadComplete -= completed.Add;
+		component.Download(file, false, true);
+		RunFrames(() => !component.IsDownloading);
+		Assert.Equal("from disk", component.DownloadedData.text);
 	}
 
 	[Fact]
@@ -129,6 +136,8 @@ public class UploadAndDownloadTests : IDisposable
 		File.Delete(file);
 		Download(Url + "/a%20b.txt");
 		Assert.Empty(Directory.GetFiles(dir));
+		Download(Url + "/photos%2Fcat.txt", save: true);
+		Assert.Equal("saved text", File.ReadAllText(Path.Combine(dir, "cat.txt")));
 	}
 
 	[Fact]
