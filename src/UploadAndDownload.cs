@@ -310,8 +310,7 @@ public class UploadAndDownload : MonoBehaviour
 	/// already make them.
 	/// </summary>
 	private void Upload(string url, string folderPath, string fileName, byte[] bytes) {
-		string tmpUrl = url;
-		tmpUrl = tmpUrl.Replace(" ", "%20"); // added 150927. URI UTF-8 too many thing to handle
+		string tmpUrl = url.Replace(" ", "%20"); // added 150927. URI UTF-8 too many thing to handle
 
 		Debug.Log ("Target Url : " + tmpUrl);
 		if (www != null) 
